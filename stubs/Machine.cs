@@ -39,7 +39,8 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.Helpers
 
         public static void GetAllDevInfoForClassGuid(string classGuid, List<DeviceInformation> devices)
         {
-            devices.AddRange(Devices.Where(device => device.ClassGuid == Guid.Parse(classGuid)));
+            var classId = Guid.Parse(classGuid);
+            devices.AddRange(Devices.Where(device => device.ClassGuid == classId));
         }
     }
 
