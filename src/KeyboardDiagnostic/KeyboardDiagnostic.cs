@@ -347,7 +347,7 @@ namespace Torritix.TechHub.Plugins
 
                             foreach (var subTestInfo in _filteredSubTests)
                             {
-                                if (!diagnosticInfo.Where(s => s.DiagTestKey == subTestInfo.Key).Any())
+                                if (!diagnosticInfo.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)).Any())
                                 {
                                     var strErrorCode = "NotSupported";
                                     testResultKeys.Add(GetMappedResultKey(ResultType.NotSupported));
@@ -374,8 +374,8 @@ namespace Torritix.TechHub.Plugins
 
                             if (_filteredSubTests?.Count > 0)
                             {
-                                var subTestInfo = _filteredSubTests.Where(x => x.Key == diagnosticInfoa.DiagTestKey).FirstOrDefault();
-                                if (subTestInfo.Key.Equals("idiag.keyboard.test.layout"))
+                                var subTestInfo = _filteredSubTests.Where(x => string.Equals(x.Key, diagnosticInfoa.DiagTestKey, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                                if (subTestInfo.Key.Equals("idiag.keyboard.test.layout", StringComparison.OrdinalIgnoreCase))
                                 {
                                     foreach (var param in subTestInfo?.Parameters)
                                     {
@@ -393,7 +393,7 @@ namespace Torritix.TechHub.Plugins
                             string testStatus = "";                        
                             do
                             {
-                                await Task.Delay(TimeSpan.FromSeconds(1));                            
+                                await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);                            
                                 testStatus = await UiEngineInterfaceProxy.GetTestStatus();
                             }
                             while (testStatus == "");
@@ -408,7 +408,7 @@ namespace Torritix.TechHub.Plugins
                             progressData.OverallProgress = lastOverallProgressReported + (fixedIndividualTestProgress / totalDeviceCount);                   
 
                             // don't set iscomplete parameter unless all sub test are done scanning
-                            if (diagnosticInfoa.SubTestId == failureFlag)
+                            if (runningFlags == failureFlag)
                             {
                                 if (deviceIndex < totalDeviceCount || progressData.OverallProgress == 100)
                                 {

@@ -179,19 +179,22 @@ namespace Torritix.TechHub.Plugins.Tests
             Assert.Equal(("Failed", false), (result.ResultString, result.Result));
         }
 
-        [Fact]
-        public async Task KeyboardTest_RunsOnlyTheFilteredSubTests()
+        [Theory]
+        [InlineData("idiag.keyboard.test.layout")]
+        [InlineData("IDIAG.Keyboard.Test.Layout")]
+        public async Task KeyboardTest_RunsOnlyTheFilteredSubTests(string layoutKey)
         {
             var subTests = new List<SubTestInfo>
             {
-                new() { Key = "idiag.keyboard.test.layout", Parameters = { new() { Name = "Layout", Value = "US" } } },
+                new() { Key = layoutKey, Parameters = { new() { Name = "Layout", Value = "US" } } },
                 new() { Key = "idiag.keyboard.test.unknown" },
             };
             var (results, progress, prompts) = await RunKeyboardTest(DiagConsumerEnum.DIAG_CONSUMER_USER, "y\n", subTests);
             Assert.DoesNotContain("sub-test 1", prompts);
             Assert.Contains("KeyboardIDM sub-test 2 Layout=US:", prompts);
-            Assert.Contains(progress, update => update.TestKey == "idiag.keyboard.test.unknown" && update.Result == ResultType.NotSupported);
+            Assert.Equal(["idiag.keyboard.test.unknown"], progress.Where(update => update.Result == ResultType.NotSupported).Select(update => update.TestKey));
             Assert.Equal("Passed", Assert.Single(results).Result.OverallResult.ResultString);
+            Assert.Equal((100, true), (progress[^1].OverallProgress, progress[^1].IsDiagnosticCompleted));
         }
 
         [Fact]
