@@ -327,13 +327,13 @@ namespace Torritix.TechHub.Plugins
                     // log function start
                     _log.Debug($"{nameof(KeyboardDiagnostic)}: Starting execution of {nameof(RunTestAsync)}: {progressData.OverallProgress}% done");
 
-                    int failureFlag = ApplicableKeyboardTests.Count; // use this for overall progress calculation
+                    int subTestCount = ApplicableKeyboardTests.Count; // use this for overall progress calculation
                     var testResultKeys = new List<string>();
                     var errorCodes = new List<string>();
 
                     bool bIsValid = false;
 
-                    int runningFlags = 0;
+                    int subTestNumber = 0;
 
                     if (UiEngineInterfaceProxy != null)
                     {
@@ -341,7 +341,7 @@ namespace Torritix.TechHub.Plugins
                         if (_filteredSubTests?.Count > 0)
                         {
                             diagnosticInfo = diagnosticInfo.Where(subtest => _filteredSubTests.Any(subtestConfig => string.Equals(subtestConfig.Key, subtest.DiagTestKey, StringComparison.OrdinalIgnoreCase))).ToList();
-                            failureFlag = diagnosticInfo.Count;
+                            subTestCount = diagnosticInfo.Count;
 
                             _log.Info("Applied filter on the SubTests");
 
@@ -357,24 +357,24 @@ namespace Torritix.TechHub.Plugins
                             }
                         }
 
-                        foreach (var diagnosticInfoa in diagnosticInfo)
+                        foreach (var subTestDiagnosticInfo in diagnosticInfo)
                         {
-                            runningFlags++;
+                            subTestNumber++;
                             progressData.StartTime = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow);
-                            progressData.TestName = diagnosticInfoa.DiagTestName;
-                            progressData.TestKey = diagnosticInfoa.DiagTestKey;
+                            progressData.TestName = subTestDiagnosticInfo.DiagTestName;
+                            progressData.TestKey = subTestDiagnosticInfo.DiagTestKey;
                             progressData.Progress = 0;
                             progressData.Result = ResultType.Running;
                             progressData.Duration = null;
-                            progressData.StatusCode = diagnosticInfoa.DiagId;
-                            progressData.REKey = diagnosticInfoa.REKey;
+                            progressData.StatusCode = subTestDiagnosticInfo.DiagId;
+                            progressData.REKey = subTestDiagnosticInfo.REKey;
                             progress?.Report(progressData.Clone()); // update data to show the sub test has started
 
                             List<SubTestParam> SubParams = new List<SubTestParam>(); //will fill this with subtest params if filtered subtest is of keyboard layout type and send along with diaginfo.subtest id
 
                             if (_filteredSubTests?.Count > 0)
                             {
-                                var subTestInfo = _filteredSubTests.Where(x => string.Equals(x.Key, diagnosticInfoa.DiagTestKey, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                                var subTestInfo = _filteredSubTests.Where(x => string.Equals(x.Key, subTestDiagnosticInfo.DiagTestKey, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                                 if (subTestInfo.Key.Equals("idiag.keyboard.test.layout", StringComparison.OrdinalIgnoreCase))
                                 {
                                     foreach (var param in subTestInfo?.Parameters)
@@ -387,7 +387,7 @@ namespace Torritix.TechHub.Plugins
                                     }
                                 }
                             }
-                            await UiEngineInterfaceProxy.InvokeUI(IdmName, (ushort)diagnosticInfoa.SubTestId, "0", SubParams, cancellationToken);
+                            await UiEngineInterfaceProxy.InvokeUI(IdmName, (ushort)subTestDiagnosticInfo.SubTestId, "0", SubParams, cancellationToken);
 
                             // wait for the test to end
                             string testStatus = "";                        
@@ -404,11 +404,11 @@ namespace Torritix.TechHub.Plugins
                             progressData.Progress = 100; // test ended
 
 
-                            int fixedIndividualTestProgress = runningFlags * (100 / failureFlag);
+                            int fixedIndividualTestProgress = subTestNumber * (100 / subTestCount);
                             progressData.OverallProgress = lastOverallProgressReported + (fixedIndividualTestProgress / totalDeviceCount);                   
 
                             // don't set iscomplete parameter unless all sub test are done scanning
-                            if (runningFlags == failureFlag)
+                            if (subTestNumber == subTestCount)
                             {
                                 if (deviceIndex < totalDeviceCount || progressData.OverallProgress == 100)
                                 {
