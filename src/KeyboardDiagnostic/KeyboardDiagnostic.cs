@@ -271,10 +271,7 @@ namespace Torritix.TechHub.Plugins
             private Dictionary<string, string> CreateItemIdMap()
             {
                 var validItemIds = _wrapperHelper.GetValidItemIds();
-                var itemIdMap = validItemIds.ToDictionary(x => "Keyboard_" + x, x => x);
-
-                return itemIdMap;
-
+                return validItemIds.ToDictionary(x => "Keyboard_" + x, x => x);
             }
             public List<string> GetValidItemIds()
             {
@@ -349,10 +346,8 @@ namespace Torritix.TechHub.Plugins
                             {
                                 if (!diagnosticInfo.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)).Any())
                                 {
-                                    var strErrorCode = "NotSupported";
                                     testResultKeys.Add(GetMappedResultKey(ResultType.NotSupported));
-                                    SendNotSupportedProgressUpdate(progress, "NotApplicable", subTestInfo.Key, strErrorCode, "NotApplicable");
-                                    continue;
+                                    SendNotSupportedProgressUpdate(progress, "NotApplicable", subTestInfo.Key, "NotSupported", "NotApplicable");
                                 }
                             }
                         }

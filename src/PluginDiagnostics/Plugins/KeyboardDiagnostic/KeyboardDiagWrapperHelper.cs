@@ -23,12 +23,10 @@ namespace Torritix.TechHub.Plugins
         public override List<string> GetValidItemIds()
         {
             Regex regex = new(@".*,(.*),.*");
-            var validItemIds = (from Match m
-                                in regex.Matches(_wrapper.GetConfiguration())
-                                select
-                                    m.Groups[1]?.Value).ToList();
-
-            return validItemIds;
+            return (from m
+                    in regex.Matches(_wrapper.GetConfiguration())
+                    select
+                        m.Groups[1].Value).ToList();
         }
 
         public override List<DiagResultInfo> GetResultList()
