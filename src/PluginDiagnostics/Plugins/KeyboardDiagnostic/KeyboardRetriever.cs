@@ -59,7 +59,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception ex)
             {
-                _log.Error("Failure executing the Keyboard Telemetry Data Collection.").Debug(ex, nameof(CollectData));
+                _log.Error(KeyboardDiagnostic.CollectErrorMessage).Debug(ex, nameof(CollectData));
                 return new List<CommodityDataCommonFormat>();
             }
         }
@@ -83,7 +83,7 @@ namespace Torritix.TechHub.Plugins
                 KeyboardDataEx result = CreateKeyboardDataEx(keyboardItem);
                 if (result == null)
                 {
-                    _log.Error("Failure executing the Keyboard Telemetry Data Collection.").Debug($"{nameof(GetAllKeyboardData)}: Fail to get this product {keyboardItem.DeviceId} info, skip to next.");
+                    _log.Error(KeyboardDiagnostic.CollectErrorMessage).Debug($"{nameof(GetAllKeyboardData)}: Fail to get this product {keyboardItem.DeviceId} info, skip to next.");
                     continue;
                 }
                 keyboardList.Add(result);
@@ -129,7 +129,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception ex)
             {
-                _log.Error("Failure executing the Keyboard Telemetry Data Collection.").Debug($"{nameof(CreateKeyboardDataEx)}: " +
+                _log.Error(KeyboardDiagnostic.CollectErrorMessage).Debug($"{nameof(CreateKeyboardDataEx)}: " +
                     $"An exception occurred while creating {nameof(KeyboardDataEx)} : {ex}");
                 return null!;
             }
