@@ -217,41 +217,30 @@ namespace Torritix.TechHub.Plugins
         /// </summary>
         private List<DIAGNOSTIC_INFO> GetKeyBoardDiagnostics()
         {
-            try
+            var keyboardDiagnosticInfo = new List<DIAGNOSTIC_INFO>();
+            foreach (var test in ApplicableKeyboardTests)
             {
-                var keyboardDiagnosticInfo = new List<DIAGNOSTIC_INFO>();
-                foreach (var test in ApplicableKeyboardTests)
+                switch (test.Value)
                 {
-                    {
-                        switch (test.Value)
-                        {
-                            case (int)AvailableKeyboardTests.KeyboardTest:
-                                keyboardDiagnosticInfo.Add(new DIAGNOSTIC_INFO(GetTestName(),
-                                                                                "D1001",
-                                                                                ApplicableKeyboardTests["KeyboardTest"],
-                                                                                "Keyboard_D1001",
-                                                                                true,
-                                                                                GetTestKey()));
-                                    break;
-                            case (int)AvailableKeyboardTests.KeyboardLayoutTest:
-                                    keyboardDiagnosticInfo.Add(new DIAGNOSTIC_INFO("Keyboard Layout Test",
-                                                                                "D1002",
-                                                                                ApplicableKeyboardTests["KeyboardLayoutTest"],
-                                                                                "Keyboard_Layout_D1002",
-                                                                                true,
-                                                                                "idiag.keyboard.test.layout"));
-                                    break;
-
-                        }
-                    }
-                    
+                    case (int)AvailableKeyboardTests.KeyboardTest:
+                        keyboardDiagnosticInfo.Add(new DIAGNOSTIC_INFO(GetTestName(),
+                                                                        "D1001",
+                                                                        ApplicableKeyboardTests["KeyboardTest"],
+                                                                        "Keyboard_D1001",
+                                                                        true,
+                                                                        GetTestKey()));
+                        break;
+                    case (int)AvailableKeyboardTests.KeyboardLayoutTest:
+                        keyboardDiagnosticInfo.Add(new DIAGNOSTIC_INFO("Keyboard Layout Test",
+                                                                        "D1002",
+                                                                        ApplicableKeyboardTests["KeyboardLayoutTest"],
+                                                                        "Keyboard_Layout_D1002",
+                                                                        true,
+                                                                        "idiag.keyboard.test.layout"));
+                        break;
                 }
-                return keyboardDiagnosticInfo;
             }
-            catch (Exception) 
-            {
-                throw;
-            }
+            return keyboardDiagnosticInfo;
         }
 
 
